@@ -171,7 +171,7 @@ public static class Server
 
                 case "ACTIVATE" when t.Length == 2 && t[1].Length <= 64:
                     // t[1] is user input: errors come from the server, never from it.
-                    return Answer(await Licence.Activate(t[1]));
+                    return Answer(await Licence.Activate(t[1], false));
 
                 case "DEACTIVATE" when t.Length == 1:
                     return Answer(await Licence.Deactivate());
