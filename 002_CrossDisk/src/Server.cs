@@ -32,26 +32,34 @@ public static class Server
         Log("service started " + Licence.Version);
 
         // The GUI runs as the interactive user, not as administrator, so the pipe
-        // must allow that account through.
-        var acl = new PipeSecurity();
-        acl.AddAccessRule(new PipeAccessRule(
-            new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.InteractiveSid, null),
-            PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
-        acl.AddAccessRule(new PipeAccessRule(
-            new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
-            PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-        acl.AddAccessRule(new PipeAccessRule(
-            new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null),
-            PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-        // Network logons must not be able to mount – the service is a local door.
-        acl.AddAccessRule(new PipeAccessRule(
-            new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.NetworkSid, null),
-            PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
+        // must allow that account through. Off Windows there are no ACLs: the pipe is a local
+        // socket, which no network logon reaches.
+        PipeSecurity? acl = null;
+        if (OperatingSystem.IsWindows())
+        {
+            acl = new PipeSecurity();
+            acl.AddAccessRule(new PipeAccessRule(
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.InteractiveSid, null),
+                PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+            acl.AddAccessRule(new PipeAccessRule(
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
+                PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            acl.AddAccessRule(new PipeAccessRule(
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null),
+                PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            // Network logons must not be able to mount – the service is a local door.
+            acl.AddAccessRule(new PipeAccessRule(
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.NetworkSid, null),
+                PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
+        }
 
         while (!stop.IsCancellationRequested)
         {
-            var pipe = NamedPipeServerStreamAcl.Create("CrossDiskService", PipeDirection.InOut, -1,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 65536, acl);
+            var pipe = OperatingSystem.IsWindows()
+                ? NamedPipeServerStreamAcl.Create("CrossDiskService", PipeDirection.InOut, -1,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 65536, acl)
+                : new NamedPipeServerStream("CrossDiskService", PipeDirection.InOut, -1,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 65536);
             try
             {
                 await pipe.WaitForConnectionAsync(stop);
