@@ -5,7 +5,7 @@ namespace CrossDisk;
 /// </summary>
 public static class Settings
 {
-    static readonly string File = Path.Combine(Environment.GetFolderPath(
+    static readonly string LanguageFile = Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.ApplicationData), "NorneNo", "CrossDisk", "language.txt");
 
     /// <summary>"en", "ru", "ro", or anything else for "As in Windows" (see Localizer.Pick).
@@ -14,13 +14,13 @@ public static class Settings
     {
         get
         {
-            try { return System.IO.File.Exists(File) ? System.IO.File.ReadAllText(File).Trim() : ""; }
+            try { return File.Exists(LanguageFile) ? File.ReadAllText(LanguageFile).Trim() : ""; }
             catch { return ""; }
         }
         set
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(File));
-            System.IO.File.WriteAllText(File, value ?? "");
+            Directory.CreateDirectory(Path.GetDirectoryName(LanguageFile));
+            File.WriteAllText(LanguageFile, value ?? "");
         }
     }
 }
