@@ -64,9 +64,10 @@ public static class Server
             {
                 await pipe.WaitForConnectionAsync(stop);
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) { pipe.Dispose(); break; }
             catch (Exception ex)
             {
+                pipe.Dispose();
                 Log("pipe: " + ex.Message);
                 await Task.Delay(1000);
                 continue;
@@ -264,7 +265,7 @@ public static class Server
             if (p.HasExited)
             {
                 string e; lock (err) e = err.ToString().Trim().Replace("\r", "").Replace('\n', ' ');
-                return "ERR " + (e.Length > 0 ? e : "exit " + p.ExitCode) + "\n";
+                using (p) return "ERR " + (e.Length > 0 ? e : "exit " + p.ExitCode) + "\n";
             }
             if (Directory.Exists(letter + @":\")) break;
         }
@@ -300,6 +301,7 @@ public static class Server
         if (!hit.Value.proc.HasExited)
             try { hit.Value.proc.Kill(); } catch { }
         lock (Mounted) Mounted.Remove(hit.Key);
+        hit.Value.proc.Dispose();
         Log($"unmounted {hit.Key} from {letter}:");
         return "OK\n";
     }
