@@ -125,11 +125,10 @@ public static class Engine
         if (letter == null) throw new InvalidOperationException(Localizer.Translate("no_letter"));
         // Picking the letter here, before asking, means another drive could take it first; the
         // service's reply then says which letter it really used.
-        var c = (char)letter;
         // The password travels base64-encoded so a tab or newline in it cannot split the request's
         // fields; with no password the field is left out altogether.
         var pw = password == null ? "" : "\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
-        var text = await Ask($"MOUNT\t{v.Disk}\t{v.Volume}\t{c}\t{(write ? "rw" : "ro")}{pw}");
+        var text = await Ask($"MOUNT\t{v.Disk}\t{v.Volume}\t{letter}\t{(write ? "rw" : "ro")}{pw}");
         text = text.Trim();
         if (!text.StartsWith("OK "))
             throw new InvalidOperationException(text.StartsWith("ERR ") ? text[4..] : text);
@@ -138,10 +137,10 @@ public static class Engine
         // starts at 5 and any note at 8. For "OK M rw hint", rest is "rw hint" and the note is
         // "hint".
         var rest = text.Length > 5 ? text[5..] : "";
-        var toOpen = rest.StartsWith("rw");
+        var writable = rest.StartsWith("rw");
         // The letter is taken from the reply, not the one asked for, and writable comes from the
         // reply too, since a write request may still end up read-only.
-        return (text[3], toOpen, rest.Length > 3 ? rest[3..] : "");
+        return (text[3], writable, rest.Length > 3 ? rest[3..] : "");
     }
 
     /// <summary>The service's hint about a volume, or "" if there is none or the
