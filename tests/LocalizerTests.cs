@@ -44,7 +44,7 @@ public class LocalizerTests
     public void EveryEntryHasTheSamePlaceholdersInAllThreeLanguages()
     {
         var texts = (Dictionary<string, (string En, string Ru, string Ro)>)typeof(Localizer)
-            .GetField("S", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            .GetField("Texts", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         static string Holes(string s) =>
             string.Join(",", Regex.Matches(s, @"\{\d+\}").Select(m => m.Value).Distinct().Order());
         foreach (var (key, t) in texts)

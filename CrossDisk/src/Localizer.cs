@@ -16,7 +16,7 @@ public static class Localizer
     /// arguments in every language. A literal brace in any text would make string.Format throw
     /// whenever arguments are passed.
     /// </summary>
-    private static readonly Dictionary<string, (string En, string Ru, string Ro)> S = new()
+    private static readonly Dictionary<string, (string En, string Ru, string Ro)> Texts = new()
     {
         ["tagline"] = ("Mac disks on Windows", "Диски Mac в Windows", "Discuri Mac în Windows"),
         ["disks"] = ("Disks", "Диски", "Discuri"),
@@ -202,8 +202,7 @@ public static class Localizer
         // Only the exact lowercase codes "en", "ru" and "ro" count as an explicit choice. Anything
         // else, including null, an empty string, "auto" or "EN", follows the system language
         // instead. This is how the "As in Windows" option works without a code of its own.
-        var c = choice is "en" or "ru" or "ro" ? choice : FromCulture();
-        return c;
+        return choice is "en" or "ru" or "ro" ? choice : FromCulture();
     }
 
     /// <summary>
@@ -242,7 +241,7 @@ public static class Localizer
         // interface as raw text such as "lic_err_limit" instead of throwing. Any Lang other than
         // "ru" or "ro" reads the English field. Pick only ever yields "en", "ru" or "ro", so
         // English is both the default and the catch-all.
-        var text = S.TryGetValue(key, out var v)
+        var text = Texts.TryGetValue(key, out var v)
             ? Lang switch { "ru" => v.Ru, "ro" => v.Ro, _ => v.En }
             : key;
         // With no arguments the text comes back unformatted, so braces stay literal and a missing
